@@ -77,3 +77,15 @@ internal class Hotkey
     private HotkeyKey _cachedKey = HotkeyKey.None;
     private KeyCode _cachedKeyCode = KeyCode.None;
 }
+
+/// <summary>The keys a hotkey can take; each name equals the name of its Unity KeyCode.</summary>
+internal enum HotkeyKey
+{
+    None, Backspace, Tab, Return, Escape, Space, Delete, Insert, Home, End, PageUp, PageDown,
+    Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+    A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+    F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+}
+
+/// <summary>The modifier that must be held, alone, with a hotkey.</summary>
+internal enum HotkeyModifier { None, Shift, Control, Alt }

@@ -4,7 +4,8 @@
  * data at the same index. It creates a widget through Create on first need, places it and
  * refreshes it only on change through Show and Refresh, and hides it otherwise. Widgets are
  * tracked in Infos by instance pointer, dropped once destroyed and pruned every 600 frames, and
- * Teardown destroys them all. FindStride checks a raw entry buffer against the typed entries.
+ * Teardown destroys them all. FindStride checks a raw entry buffer against the typed entries, and
+ * RestoreUnitHudTypes writes the unit HUD type back into that buffer during Blood Hunger.
  */
 using BepInEx.Logging;
 using HarmonyLib;
@@ -13,6 +14,7 @@ using ProjectM.Network;
 using ProjectM.UI;
 using Stunlock.Core;
 using Unity.Collections;
+using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 using RectTransform = UnityEngine.RectTransform;
 
@@ -119,6 +121,38 @@ internal static partial class HudBloodHunger
             if (ok) return stride;
         }
         return 0;
+    }
+
+    /// <summary>
+    /// With the feature on, writes the unit HUD type back into every entry of this frame that the
+    /// game switched to the blood-type HUD, so its health bar stays in Blood Hunger. The stride of
+    /// the raw buffer is found once; a mismatch turns the feature off for the session.
+    /// </summary>
+    internal static unsafe void RestoreUnitHudTypes(GetCharacterHUDSystem sys)
+    {
+        if (!FeatureOn || _strideFailed) return;
+        NativeArray<CharacterHUDEntry.Data> entries = sys.Entries;
+        // An empty frame would match the first candidate without a single comparison.
+        if (entries.Length == 0) return;
+        byte* buffer = (byte*)NativeArrayUnsafeUtility.GetUnsafeBufferPointerWithoutChecks(entries);
+        if (_stride == 0)
+        {
+            _stride = FindStride(entries, buffer);
+            if (_stride == 0)
+            {
+                _strideFailed = true;
+                Log.LogWarning("The HUD entry layout does not match this build of the game. Health bars are not kept in Blood Hunger, and the blood info stays off.");
+                return;
+            }
+        }
+        int frame = UnityEngine.Time.frameCount;
+        for (int i = 0; i < entries.Length; i++)
+        {
+            byte* e = buffer + (long)i * _stride;
+            if (*(int*)(e + LastFrameOffset) != frame || *(int*)(e + PrefabTypeOffset) != (int)CharacterHUDPrefabType.BloodType) continue;
+            BloodTypeEntriesSeen = true;
+            *(int*)(e + PrefabTypeOffset) = (int)CharacterHUDPrefabType.Unit;
+        }
     }
 
     // ------------------------------------------------------------------
@@ -250,13 +284,6 @@ internal static partial class HudBloodHunger
         float scale = ConVictedConfig.BloodInfoScale.Value;
         float ox = ConVictedConfig.BloodInfoOffsetX.Value;
         float oy = ConVictedConfig.BloodInfoOffsetY.Value;
-        var em = sys.EntityManager;
-        // Units with a VBloodUnit component use their own offsets, while the scale stays shared.
-        if (em.Exists(d.Entity) && em.HasComponent<VBloodUnit>(d.Entity))
-        {
-            ox = ConVictedConfig.VBloodInfoOffsetX.Value;
-            oy = ConVictedConfig.VBloodInfoOffsetY.Value;
-        }
 
         info.Rect.anchoredPosition = new UnityEngine.Vector2(ox, oy);
         info.Rect.localScale = new UnityEngine.Vector3(scale, scale, 1f);

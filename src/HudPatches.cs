@@ -1,8 +1,7 @@
 /*
- * Runs mod code around the client's two per-frame character HUD updates. Before the get-side
- * update, BloodlessHud prepares it. After it, unless BloodlessHud.Inner is set, the config is
- * polled, entry HUD types are restored and four helpers tick in a fixed order. After the set-side
- * update, the blood info widget and three indicators are updated. Each step has its own try block
+ * Runs mod code around the client's two per-frame character HUD updates. After the get-side
+ * update, the config is polled, entry HUD types are restored and three helpers tick in a fixed
+ * order. After the set-side update, the blood info widget and two indicators are updated. Each step has its own try block
  * that reports through HudBloodHunger.LogExceptionOnce, so a throwing step is logged once per
  * distinct error and the later steps still run.
  */
@@ -24,23 +23,9 @@ namespace ConVicted;
 internal static class HudPatches
 {
     [HarmonyPatch(typeof(GetCharacterHUDSystem), nameof(GetCharacterHUDSystem.OnUpdate))]
-    [HarmonyPrefix]
-    private static void GetPrefix(GetCharacterHUDSystem __instance)
-    {
-        // Catching here keeps an exception from escaping the prefix, so the game's own OnUpdate
-        // still runs.
-        try { BloodlessHud.BeforeUpdate(__instance); }
-        catch (Exception ex) { HudBloodHunger.LogExceptionOnce("GetPrefix", ex); }
-    }
-
-    [HarmonyPatch(typeof(GetCharacterHUDSystem), nameof(GetCharacterHUDSystem.OnUpdate))]
     [HarmonyPostfix]
     private static void GetPostfix(GetCharacterHUDSystem __instance)
     {
-        // While BloodlessHud.Inner is set, the whole postfix is skipped, including every helper
-        // tick.
-        if (BloodlessHud.Inner) return;
-
         try
         {
             // Both calls share one try block, so if the config poll throws, the HUD type restore
@@ -58,9 +43,6 @@ internal static class HudPatches
 
         try { TargetMarks.Tick(__instance); }
         catch (Exception ex) { HudBloodHunger.LogExceptionOnce("TargetMarks", ex); }
-
-        try { CaptureData.Tick(__instance); }
-        catch (Exception ex) { HudBloodHunger.LogExceptionOnce("CaptureData", ex); }
     }
 
     [HarmonyPatch(typeof(SetCharacterHUDSystem), nameof(SetCharacterHUDSystem.OnUpdate))]
@@ -72,9 +54,6 @@ internal static class HudPatches
 
         try { SubdueIndicator.Update(__instance); }
         catch (Exception ex) { HudBloodHunger.LogExceptionOnce("SubdueIndicator", ex); }
-
-        try { CaptureIndicator.Update(__instance); }
-        catch (Exception ex) { HudBloodHunger.LogExceptionOnce("CaptureIndicator", ex); }
 
         try { MarkIndicator.Update(__instance); }
         catch (Exception ex) { HudBloodHunger.LogExceptionOnce("MarkIndicator", ex); }

@@ -91,3 +91,9 @@ internal class ProtectionSettings
             + $"Dominate reaction {(DominateReaction ? "on" : "off")} ({Action}, {Trigger}), marked units immortal {(MarkedImmortal ? "on" : "off")}, at most {MaxMarks} mark(s), diagnostics {(Diagnostics ? "on" : "off")}";
     }
 }
+
+/// <summary>What the Dominate reaction does to the player's minions; sent by number.</summary>
+internal enum DominateAction { KillAllMinions, MinionsDealNoDamage }
+
+/// <summary>What starts the Dominate reaction; sent by number.</summary>
+internal enum DominateTrigger { OnDominateStanceActivated, OnSubdueBeamCast }

@@ -1,4 +1,3 @@
-using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using HarmonyLib;
 using Il2CppInterop.Runtime;

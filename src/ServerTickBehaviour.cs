@@ -1,4 +1,3 @@
-using BepInEx.Bootstrap;
 using BepInEx.Unity.IL2CPP;
 using Il2CppInterop.Runtime.Injection;
 using UnityEngine;

@@ -1,6 +1,6 @@
 /*
  * Each frame, Update walks the HUD entries of the character HUD system and decides, per entry,
- * whether the boss it shows is weak, charmable, alive and not imprisoned. For each entry that
+ * whether the boss it shows is weak, charmable and alive. For each entry that
  * qualifies, it creates an icon object under that entry's health image the first time and stores
  * it under the entry's native pointer. The sprite is resolved at most once per Update call, and
  * only when some icon is about to be shown. GetSprite retries the search for the game's own sprite
@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Fields;
 using ProjectM;
 using ProjectM.UI;
 using Stunlock.Core;
@@ -29,8 +28,7 @@ namespace ConVicted
     /// For every HUD entry other than the local player's, an icon is shown when the
     /// entry was refreshed this frame, its health fill is above zero and at or below the
     /// configured threshold, and the entity exists, is charmable (CharmSource), has
-    /// Health, is not dead and is not imprisoned. While the Blood-hunger menu is active
-    /// and capture status icons are enabled, blood sacks get no icon.
+    /// Health and is not dead.
     ///
     /// Icons are kept per HUD entry, parented to the health bar's image, hidden when not
     /// wanted, and dropped from the map once their object has been destroyed.
@@ -139,10 +137,6 @@ namespace ConVicted
             Sprite sprite  = null;
             bool isGame    = false;
 
-            // While the Blood-hunger menu is open, blood sacks get no subdue icon.
-            bool candidatesReady = ConVictedConfig.ShowCaptureStatusIcons.Value &&
-                                   CaptureData.BloodHungerActive;
-
             for (int i = 0; i < count; i++)
             {
                 var inst = instances[i];
@@ -159,15 +153,11 @@ namespace ConVicted
                     {
                         Entity bossEntity = d.Entity;
                         // The && chain short-circuits, so component reads happen only on an entity
-                        // that exists, Health is read only after HasComponent confirms it, and
-                        // Classify runs only while candidatesReady is true.
+                        // that exists, and Health is read only after HasComponent confirms it.
                         show = entityM.Exists(bossEntity) &&
                                entityM.HasComponent<CharmSource>(bossEntity) &&
                                entityM.HasComponent<Health>(bossEntity) &&
-                               !entityM.GetComponentData<Health>(bossEntity).IsDead &&
-                               !CaptureData.IsImprisoned(entityM, bossEntity) &&
-                               (!candidatesReady ||
-                                CaptureData.Classify(entityM, bossEntity) != CaptureClass.BloodSack);
+                               !entityM.GetComponentData<Health>(bossEntity).IsDead;
                     }
                 }
 

@@ -1,6 +1,4 @@
-using BepInEx.Bootstrap;
 using BepInEx.Logging;
-using Il2CppInterop.Runtime.InteropTypes.Fields;
 using ProjectM;
 using ProjectM.UI;
 using Unity.Collections;
