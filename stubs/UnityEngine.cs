@@ -1,7 +1,6 @@
 // Stand-in for the UnityEngine core: objects that are destroyed at the end of the frame and then
 // compare equal to null, GameObjects with components and a parent chain, Transform/RectTransform
-// with Unity's layout formulas, textures with real pixels, the frame clock, the keyboard, and
-// the maths types with Unity's formulas.
+// with Unity's layout formulas, textures with real pixels, the frame clock and the keyboard.
 using System.Reflection;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
