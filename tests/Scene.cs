@@ -22,14 +22,14 @@ internal sealed class Scene : IDisposable
     private ConVictedPlugin _client;
 
     /// <summary>Config lines written before the start, as a user edits the files.</summary>
-    internal Scene(string clientConfig = "", string serverConfig = "", bool withClient = true)
+    internal Scene(string clientConfig = "", string serverConfig = "", bool withClient = true, bool withServer = true)
     {
         Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "ConVicted.Tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Paths.ConfigPath);
         if (clientConfig != "") File.WriteAllText(ClientConfigPath, clientConfig);
         if (serverConfig != "") File.WriteAllText(ServerConfigPath, serverConfig);
 
-        _server = Load("VRisingServer");
+        if (withServer) _server = Load("VRisingServer");
         if (withClient) _client = Load("VRising");
         Game = new Game();
         Player = Game.Connect("Mira");
@@ -110,7 +110,7 @@ internal sealed class Scene : IDisposable
     {
         UnloadClient();
         Application.productName = "VRisingServer";
-        _server.Unload();
+        _server?.Unload();
         Game.Dispose();
     }
 }
