@@ -215,13 +215,6 @@ namespace StandIn
         public void AddBuff(Entity character, PrefabGUID buff) =>
             Server.EntityManager.GetBuffer<BuffBuffer>(character).Add(new BuffBuffer { PrefabGuid = buff });
 
-        public void RemoveBuff(Entity character, PrefabGUID buff)
-        {
-            DynamicBuffer<BuffBuffer> buffs = Server.EntityManager.GetBuffer<BuffBuffer>(character);
-            for (int i = buffs.Length - 1; i >= 0; i--)
-                if (buffs[i].PrefabGuid.GuidHash == buff.GuidHash) buffs.RemoveAt(i);
-        }
-
         /// <summary>Runs frames: behaviours, server systems, network, client systems, network, destruction.</summary>
         public void RunFrames(int count = 1)
         {

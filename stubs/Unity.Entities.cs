@@ -138,8 +138,6 @@ namespace Unity.Entities
         }
 
         public void Add(T item) => _items.Add(item);
-
-        public void RemoveAt(int index) => _items.RemoveAt(index);
     }
 
     public readonly struct EntityQuery
