@@ -57,6 +57,7 @@ Console.WriteLine($"[scene] HUD of the 85 % unit: health bar {hud.Health.gameObj
 game.AddBuff(player.Character, Prefabs.DominatingPresenceForm);
 Run(5);
 Console.WriteLine($"[scene] minion dead: {game.Server.EntityManager.GetComponentData<ProjectM.Health>(minion).IsDead}");
+Console.WriteLine($"[scene] lines in the client chat: {player.Chat.Count} (the greeting and the hidden answers were removed)");
 
 Application.productName = "VRising";
 clientPlugin.Unload();
