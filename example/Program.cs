@@ -51,13 +51,31 @@ Run(1);
 Input.Release(KeyCode.F4);
 Run(5);
 var hud = player.HudOf(good);
-Console.WriteLine($"[scene] HUD of the 85 % unit: health bar {hud.Health.gameObject.activeSelf}, blood icon {hud.BloodTypeIcon.activeSelf}, " +
-                  $"blood info {Child(hud.gameObject, "ConVicted_BloodInfo")?.activeSelf}, subdue icon {Child(hud.gameObject, "ConVicted_SubdueIcon")?.activeSelf}");
+void ShowHud() =>
+    Console.WriteLine($"[scene] HUD of the 85 % unit: health bar {hud.Health.gameObject.activeSelf}, blood icon {hud.BloodTypeIcon.activeSelf}, " +
+                      $"blood info {Child(hud.gameObject, "ConVicted_BloodInfo")?.activeSelf}, subdue icon {Child(hud.gameObject, "ConVicted_SubdueIcon")?.activeSelf}, " +
+                      $"mark icon {Child(hud.gameObject, "ConVicted_MarkIcon")?.activeSelf}");
+ShowHud();
+// The marked unit takes no damage from the player's minion.
+game.Hit(minion, good, 100f);
+Run(2);
+// The clear-all-marks key.
+Input.Press(KeyCode.Delete);
+Run(1);
+Input.Release(KeyCode.Delete);
+Run(3);
 
 game.AddBuff(player.Character, Prefabs.DominatingPresenceForm);
 Run(5);
 Console.WriteLine($"[scene] minion dead: {game.Server.EntityManager.GetComponentData<ProjectM.Health>(minion).IsDead}");
-Console.WriteLine($"[scene] lines in the client chat: {player.Chat.Count} (the greeting and the hidden answers were removed)");
+
+// The player edits the client config while the game runs (LiveReload).
+string configPath = Path.Combine(BepInEx.Paths.ConfigPath, ConVictedPlugin.PluginGUID + ".cfg");
+File.WriteAllText(configPath, File.ReadAllText(configPath)
+    .Replace("KeepHealthBarsInBloodHunger = true", "KeepHealthBarsInBloodHunger = false")
+    .Replace("ProtectedHealthPercent = 28", "ProtectedHealthPercent = 30"));
+Run(100);
+ShowHud();
 
 Application.productName = "VRising";
 clientPlugin.Unload();
