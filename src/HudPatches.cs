@@ -1,9 +1,9 @@
 /*
  * Runs mod code around the client's two per-frame character HUD updates. After the get-side
  * update, the config is polled, entry HUD types are restored and three helpers tick in a fixed
- * order. After the set-side update, the blood info widget and two indicators are updated. Each step has its own try block
- * that reports through HudBloodHunger.LogExceptionOnce, so a throwing step is logged once per
- * distinct error and the later steps still run.
+ * order. After the set-side update, the blood info widget and two indicators are updated. Each
+ * step has its own try block that reports through HudBloodHunger.LogExceptionOnce, so a throwing
+ * step is logged once per distinct error and the later steps still run.
  */
 using HarmonyLib;
 using ProjectM.UI;
