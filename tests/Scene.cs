@@ -112,5 +112,6 @@ internal sealed class Scene : IDisposable
         Application.productName = "VRisingServer";
         _server?.Unload();
         Game.Dispose();
+        Directory.Delete(Paths.BepInExRootPath, true);
     }
 }
