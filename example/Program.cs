@@ -17,14 +17,18 @@ var clientPlugin = new ConVictedPlugin();
 clientPlugin.Load();
 
 var game = new Game();
-int shownLines = 0;
+int toServer = 0, toClient = 0, shownLines = 0;
 void Run(int frames)
 {
     for (int i = 0; i < frames; i++)
     {
         game.RunFrames();
+        for (; toServer < game.ServerReceived.Count; toServer++) Console.WriteLine("[server receives] " + game.ServerReceived[toServer]);
         foreach (Client c in game.Clients)
+        {
+            for (; toClient < c.Received.Count; toClient++) Console.WriteLine("[client receives] " + c.Received[toClient]);
             for (; shownLines < c.Chat.Count; shownLines++) Console.WriteLine("[client chat] " + c.Chat[shownLines]);
+        }
     }
 }
 

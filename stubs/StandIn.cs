@@ -150,6 +150,9 @@ namespace StandIn
         public World Server { get; }
         public IReadOnlyList<Client> Clients => Network.Clients;
 
+        /// <summary>Every chat line that reached the server, as it arrived.</summary>
+        public List<string> ServerReceived { get; } = new List<string>();
+
         public Game()
         {
             Server = new World("Server");
@@ -261,6 +264,9 @@ namespace StandIn
         /// <summary>Lines the chat window shows.</summary>
         public IReadOnlyList<string> Chat => _chat.Lines;
 
+        /// <summary>Every line the server sent this client, as it arrived.</summary>
+        public List<string> Received { get; } = new List<string>();
+
         public bool BloodHunger
         {
             get => _hud.BloodHungerActive;
@@ -306,6 +312,7 @@ namespace StandIn
 
         internal void Receive(ServerChatMessageType type, FixedString512Bytes text)
         {
+            Received.Add(text.ToString());
             EntityManager em = World.EntityManager;
             Entity e = em.CreateEntity(ComponentType.ReadWrite<ChatMessageServerEvent>());
             em.SetComponentData(e, new ChatMessageServerEvent { MessageType = type, MessageText = text });
@@ -372,6 +379,7 @@ namespace StandIn
                 {
                     Entity arrived = server.CreateEntity(ComponentType.ReadWrite<ChatMessageEvent>(), ComponentType.ReadWrite<FromCharacter>());
                     server.SetComponentData(arrived, em.GetComponentData<ChatMessageEvent>(e));
+                    _game.ServerReceived.Add(em.GetComponentData<ChatMessageEvent>(e).MessageText.ToString());
                     server.SetComponentData(arrived, new FromCharacter { User = User, Character = Character });
                 }
                 em.DestroyEntity(e);
