@@ -377,9 +377,10 @@ namespace StandIn
             {
                 if (em.GetComponentData<NetworkEventType>(e).EventId == NetworkEvents.EventId_ChatMessageEvent && em.HasComponent<ChatMessageEvent>(e))
                 {
+                    ChatMessageEvent message = em.GetComponentData<ChatMessageEvent>(e);
                     Entity arrived = server.CreateEntity(ComponentType.ReadWrite<ChatMessageEvent>(), ComponentType.ReadWrite<FromCharacter>());
-                    server.SetComponentData(arrived, em.GetComponentData<ChatMessageEvent>(e));
-                    _game.ServerReceived.Add(em.GetComponentData<ChatMessageEvent>(e).MessageText.ToString());
+                    server.SetComponentData(arrived, message);
+                    _game.ServerReceived.Add(message.MessageText.ToString());
                     server.SetComponentData(arrived, new FromCharacter { User = User, Character = Character });
                 }
                 em.DestroyEntity(e);
