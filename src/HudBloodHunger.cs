@@ -288,8 +288,8 @@ internal static partial class HudBloodHunger
         info.Rect.anchoredPosition = new UnityEngine.Vector2(ox, oy);
         info.Rect.localScale = new UnityEngine.Vector3(scale, scale, 1f);
 
-        // Quality is compared in whole hundredths: a value of 0.837 gives 83, so a later 0.839
-        // does not trigger a refresh.
+        // Quality (0 to 100) is compared in hundredths of a percent: a value of 83.7 gives 8370,
+        // so a later 83.704 does not trigger a refresh.
         int quality = UnityEngine.Mathf.FloorToInt(d.BloodQuality.Value * 100f);
         int type = d.BloodType.GuidHash;
         // HasData starts false, so the first Show always refreshes.
