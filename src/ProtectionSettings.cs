@@ -13,7 +13,7 @@ namespace ConVicted;
 /// </summary>
 internal class ProtectionSettings
 {
-    private const int WireVersion = 5;
+    internal const int WireVersion = 5;
 
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 

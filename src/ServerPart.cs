@@ -145,7 +145,7 @@ namespace ConVicted
 
         internal static void Load(BasePlugin plugin, Harmony harmony)
         {
-            BepInPlugin identity = new BepInPlugin("com.zenroVel.ConVicted", "ConVicted", "1.0.1");
+            BepInPlugin identity = new BepInPlugin(ConVictedPlugin.PluginGUID, ConVictedPlugin.PluginName, ConVictedPlugin.PluginVersion);
             ConfigFile cfg = new ConfigFile(Path.Combine(Paths.ConfigPath, ServerConfigFileName), true, identity);
 
             _serverDecides = cfg.Bind(SectionRules, "ServerSettingsForEveryone", false,
@@ -321,9 +321,9 @@ namespace ConVicted
                 return;
             }
 
-            if (parts.Length > 1 && parts[1] != 5.ToString())
+            if (parts.Length > 1 && parts[1] != ProtectionSettings.WireVersion.ToString())
                 Log.LogWarning(user.CharacterName + " uses protocol " + parts[1] +
-                               ", the server uses " + 5 + ". Client and server should use the same ConVicted version.");
+                               ", the server uses " + ProtectionSettings.WireVersion + ". Client and server should use the same ConVicted version.");
 
             ProtectionSettings settings;
             if (!ProtectionSettings.TryParse(parts, out settings))
