@@ -154,8 +154,7 @@ namespace ConVicted
                 "minions and marks; the values in section 'Server 2' are used only for players without ConVicted in their game. " +
                 "This is what solo players want. On: the values in section 'Server 2' apply to ALL players, and the protection " +
                 "settings players send are ignored. Use this on a shared server if protection should be the same for everyone, " +
-                "for fairness or balance. Players keep their own HUD, screen tint, mark key and icon looks in both cases. " +
-                "(This file is read only by the server process, once at its start.)");
+                "for fairness or balance. Players keep their own HUD, screen tint, mark key and icon looks in both cases." + ServerFileNote);
 
             _floorPercent = cfg.Bind(SectionSettings, "ProtectedHealthPercent", 28,
                 new ConfigDescription(
@@ -206,8 +205,7 @@ namespace ConVicted
                 "Writes every reduced hit, every Dominate reaction and every mark request to the server log " +
                 "(BepInEx_Server/LogOutput.log in solo play and when hosting). Only needed when reporting a problem. " +
                 "A player can switch the same log lines on from their own game with LogDiagnostics in their own config, " +
-                "so in solo play this entry does not need to be touched. " +
-                "(This file is read only by the server process, once at its start.)");
+                "so in solo play this entry does not need to be touched." + ServerFileNote);
 
             harmony.PatchAll(typeof(ServerPatches));
             ClassInjector.RegisterTypeInIl2Cpp<ServerTickBehaviour>();
