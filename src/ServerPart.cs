@@ -297,9 +297,7 @@ namespace ConVicted
 
             if (parts.Length > 0 && parts[0] == "clearmarks")
             {
-                int count;
-                HashSet<long> marked;
-                count = Marks.TryGetValue(user.PlatformId, out marked) ? marked.Count : 0;
+                int count = Marks.TryGetValue(user.PlatformId, out HashSet<long> marked) ? marked.Count : 0;
                 Marks.Remove(user.PlatformId);
                 if (Diagnostics)
                     Log.LogInfo("All marks of " + user.CharacterName + " removed (" + count + ").");
@@ -565,7 +563,7 @@ namespace ConVicted
 
                 Entity owner = Diag.TopOwner(em, change.Source, 8);
                 string source = Diag.Describe(world, em, change.Source);
-                string trail = (owner.Index == change.Source.Index && owner.Version == change.Source.Version)
+                string trail = Same(owner, change.Source)
                     ? "" : ", owner " + Diag.Describe(world, em, owner);
                 string name, victimName = MarkNames.TryGetValue(key, out name) ? name : Diag.Describe(world, em, victim.Entity);
                 Log.LogInfo("Hit on marked unit " + victimName + (victim.ImmortalFloor >= 0f ? " (immortal)" : "") +
@@ -838,7 +836,7 @@ namespace ConVicted
         /// </summary>
         private static void LogSurvivors(EntityManager em, Entity player, DominateState state)
         {
-            var survivors = new System.Collections.Generic.List<string>();
+            var survivors = new List<string>();
             foreach (Entity minion in state.LastKilled)
             {
                 if (IsNull(minion) || !em.Exists(minion)) continue;
